@@ -12,7 +12,7 @@ namespace QwenAPI.Core
     {
         private readonly string _apiKey;
         private readonly string _model;
-        private const string BASE_URL = "https://dashscope.aliyuncs.com/compatible-mode/v1";
+        private static string BASE_URL => Environment.GetEnvironmentVariable("DASHSCOPE_BASE_URL") ?? "https://dashscope.aliyuncs.com/compatible-mode/v1";
 
         // 静态单例 HttpClient
         private static readonly HttpClient _httpClient = new HttpClient();
