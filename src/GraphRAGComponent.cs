@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using QwenAPI.Core;
 using Newtonsoft.Json;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace QwenAPI
 {
@@ -238,10 +239,9 @@ namespace QwenAPI
         }
 
         /// <summary>
-        /// Expects free-text steps followed by one JSON array. Everything before the first '[' is
-        /// taken as the steps and the rest as the JSON. A '[' inside the steps text would cut the
-        /// steps early and break parsing. Any failure gives an empty plan, which the caller reports
-        /// as "Planning Failed".
+        /// Expects free-text steps followed by one JSON array. The JSON starts at the first '['
+        /// that opens an object, so a '[' inside the steps text stays in the steps. Any failure
+        /// gives an empty plan, which the caller reports as "Planning Failed".
         /// </summary>
         private async Task<PlanningResult> PlanRequirementsAsync(QwenApiService api, string userQuery)
         {
@@ -259,7 +259,8 @@ JSON 数组格式：[{ ""Name"": ""Rhino.Geometry.Circle"", ""Type"": ""Struct""
                 string content = reply.Content.Trim();
                 string steps = content;
                 string jsonPart = "[]";
-                int jsonStartIndex = content.IndexOf('[');
+                var jsonStart = Regex.Match(content, @"\[\s*\{");
+                int jsonStartIndex = jsonStart.Success ? jsonStart.Index : -1;
                 if (jsonStartIndex >= 0)
                 {
                     steps = content.Substring(0, jsonStartIndex).Trim();

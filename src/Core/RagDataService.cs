@@ -85,8 +85,8 @@ namespace QwenAPI.Core
                 if (targetNode.Type == "Class" || targetNode.Type == "Struct")
                 {
                     // Stored child ids take precedence. The signature prefix is used only when
-                    // none are stored, and it also picks up methods of classes whose name starts
-                    // with this one: class "Point" matches "Point3d..." signatures.
+                    // none are stored: "Name." for members and "Name(" for constructors, so class
+                    // "Point" does not pick up "Point3d..." signatures.
                     if (targetNode.RelatedNodeIds?.Count > 0)
                     {
                         foreach (var id in targetNode.RelatedNodeIds)
@@ -97,7 +97,7 @@ namespace QwenAPI.Core
                     }
                     else
                     {
-                        details.AddRange(collection.Find(x => x.Type == "Method" && x.Signature != null && x.Signature.StartsWith(targetNode.Name)));
+                        details.AddRange(collection.Find(x => x.Type == "Method" && x.Signature != null && (x.Signature.StartsWith(targetNode.Name + ".") || x.Signature.StartsWith(targetNode.Name + "("))));
                     }
                 }
                 else if (targetNode.Type == "Method")
