@@ -48,7 +48,7 @@ namespace Rhino.Runtime.Code
             Diagnostics.Clear();
             string file = Path.GetTempFileName();
             File.WriteAllText(file, _text);
-            var start = new ProcessStartInfo("python3", $"-c \"import sys; compile(open(sys.argv[1]).read(), 'script', 'exec')\" \"{file}\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("python3", $"-c \"import sys; sys.excepthook = lambda t, e, tb: print(f'{{t.__name__}}: {{e.msg}} (script, line {{e.lineno}})', file=sys.stderr); compile(open(sys.argv[1]).read(), 'script', 'exec')\" \"{file}\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             using (var python = Process.Start(start))
             {
                 string error = python.StandardError.ReadToEnd();
