@@ -7,5 +7,5 @@ cd "$(dirname "$0")/.."
 port=${PORT:-18080}
 mono stubs/DashScope/bin/Debug/net48/DashScope.exe "$port" sk-example "$2.replies" &
 trap 'kill $!' EXIT
-sleep 1
+for _ in $(seq 100); do (: > "/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
 DASHSCOPE_BASE_URL="http://127.0.0.1:$port/v1" mono example/bin/Debug/net48/Example.exe "$1" < "$2.session"
