@@ -37,8 +37,7 @@ namespace Grasshopper.Kernel
     /// <summary>An input or output. Value is an input's data (its default until the host sets it); Data is an output's.</summary>
     public class GH_Param
     {
-        public string Name, NickName, Description;
-        public GH_ParamAccess Access;
+        public string Name, NickName;
         public bool Optional { get; set; }
         public object Value;
         public List<object> Data = new List<object>();
@@ -50,22 +49,22 @@ namespace Grasshopper.Kernel
         internal GH_OutputParamManager(List<GH_Param> list) { Params = list; }
         public GH_Param this[int index] => Params[index];
 
-        protected int Add(string name, string nickname, string description, GH_ParamAccess access, object value)
+        protected int Add(string name, string nickname, object value)
         {
-            Params.Add(new GH_Param { Name = name, NickName = nickname, Description = description, Access = access, Value = value });
+            Params.Add(new GH_Param { Name = name, NickName = nickname, Value = value });
             return Params.Count - 1;
         }
 
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
+        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, null);
     }
 
     public class GH_InputParamManager : GH_OutputParamManager
     {
         internal GH_InputParamManager(List<GH_Param> list) : base(list) { }
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(name, nickname, description, access, @default);
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(name, nickname, description, access, @default);
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(name, nickname, description, access, @default);
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(name, nickname, description, access, @default);
+        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(name, nickname, @default);
+        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(name, nickname, @default);
+        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(name, nickname, @default);
+        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(name, nickname, @default);
     }
 
     public interface IGH_DataAccess
@@ -144,7 +143,7 @@ namespace Grasshopper.Kernel.Types
 {
     public class GH_String
     {
-        public string Value { get; set; }
+        public string Value { get; }
         public GH_String(string value) { Value = value; }
         public override string ToString() => Value;
     }
