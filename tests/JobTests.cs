@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DashScope;
@@ -16,8 +17,9 @@ public class JobTests
 {
     private const string Key = "sk-test";
     private static readonly DashScopeServer Server = StartServer();
+    private readonly GH_AssemblyInfo _info;
+    private readonly List<GH_DocumentObject> _objects;
     private readonly GH_ValueList _models;
-    private readonly GH_DocumentObject[] _objects;
 
     private static DashScopeServer StartServer()
     {
@@ -30,7 +32,7 @@ public class JobTests
     {
         while (Server.Replies.TryDequeue(out _)) { }
         while (Server.Requests.TryDequeue(out _)) { }
-        _objects = Program.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QwenAPI.gha")).Item2.ToArray();
+        (_info, _objects) = Program.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QwenAPI.gha"));
         _models = _objects.OfType<GH_ValueList>().Single();
     }
 
@@ -51,13 +53,12 @@ public class JobTests
     [Fact]
     public void PluginLoadsWithItsInfoAndFourObjects()
     {
-        var (info, objects) = Program.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QwenAPI.gha"));
-        Assert.Equal("QwenAPI", info.Name);
-        Assert.Equal(new Guid("c155208c-2e5d-4ad3-a9a2-afb7369a0f95"), info.Id);
-        Assert.Equal("1.0.0.0", info.AssemblyVersion);
-        Assert.Equal(24, info.Icon.Width);
-        Assert.Equal(new[] { "AutoCode+RAG", "CodeGen", "Models", "RhinoComRAG" }, objects.Select(o => o.NickName).OrderBy(n => n));
-        Assert.All(objects, o => Assert.Equal("AI/GenPyAgent/24", $"{o.Category}/{o.SubCategory}/{o.Icon_24x24.Height}"));
+        Assert.Equal("QwenAPI", _info.Name);
+        Assert.Equal(new Guid("c155208c-2e5d-4ad3-a9a2-afb7369a0f95"), _info.Id);
+        Assert.Equal("1.0.0.0", _info.AssemblyVersion);
+        Assert.Equal(24, _info.Icon.Width);
+        Assert.Equal(new[] { "AutoCode+RAG", "CodeGen", "Models", "RhinoComRAG" }, _objects.Select(o => o.NickName).OrderBy(n => n));
+        Assert.All(_objects, o => Assert.Equal("AI/GenPyAgent/24", $"{o.Category}/{o.SubCategory}/{o.Icon_24x24.Height}"));
     }
 
     [Fact]
