@@ -142,7 +142,7 @@ namespace QwenAPI
         {
             DA.SetData(0, _cleanCodeResult);
             DA.SetData(1, _rawJsonResult);
-            DA.SetDataList(2, _displayHistoryLog); 
+            lock (_displayHistoryLog) DA.SetDataList(2, _displayHistoryLog); 
         }
 
         private async Task ExecuteApiRequestWithRetry(string currentRequestPrompt, string apiKey, bool multiTurn, string model, double temp, double topP, int t_round)
@@ -151,13 +151,13 @@ namespace QwenAPI
                 if (!multiTurn || apiKey != _lastApiKey) {
                     _userPromptHistory.Clear();
                     _codeHistory.Clear();
-                    _displayHistoryLog.Clear();
+                    lock (_displayHistoryLog) _displayHistoryLog.Clear();
                     _cleanCodeResult = "";
                     _lastApiKey = apiKey;
                     _accumulatedTotalTokens = 0;
                 }
                 _userPromptHistory.Add(currentRequestPrompt);
-                _displayHistoryLog.Add($"[USER]: {currentRequestPrompt}");
+                lock (_displayHistoryLog) _displayHistoryLog.Add($"[USER]: {currentRequestPrompt}");
 
                 // --- Prompt 构建逻辑 ---
                 string finalPromptToSend = "";
@@ -222,7 +222,7 @@ namespace QwenAPI
                     _accumulatedTotalTokens += result.TotalTokens;
 
                     currentCodeToTest = ExtractCode(rawText);
-                    if (attempt == 0) _displayHistoryLog.Add($"[ASSISTANT]: (Generated Code Length: {currentCodeToTest.Length})");
+                    if (attempt == 0) lock (_displayHistoryLog) _displayHistoryLog.Add($"[ASSISTANT]: (Generated Code Length: {currentCodeToTest.Length})");
 
                     var execResult = RunPythonAndCaptureErrors(currentCodeToTest);
 
@@ -237,7 +237,7 @@ namespace QwenAPI
                         lastError = execResult.ErrorMessage;
                         attempt++;
                         _statusMsg = $"❌ Failed Att {attempt}/{maxRetries+1} | Tokens: {_currentTurnTokens}/{_accumulatedTotalTokens}"; 
-                        _displayHistoryLog.Add($"[SYSTEM]: Error on attempt {attempt}: {lastError.Split('\n')[0]}...");
+                        lock (_displayHistoryLog) _displayHistoryLog.Add($"[SYSTEM]: Error on attempt {attempt}: {lastError.Split('\n')[0]}...");
                         
                         RhinoApp.InvokeOnUiThread(new Action(() => { this.Message = _statusMsg; })); 
 
@@ -277,7 +277,7 @@ namespace QwenAPI
                 }
             } catch (Exception ex) {
                 _statusMsg = "❌ System Error: " + ex.Message;
-                _displayHistoryLog.Add("[ERROR]: " + ex.Message);
+                lock (_displayHistoryLog) _displayHistoryLog.Add("[ERROR]: " + ex.Message);
             } finally {
                 _isComputing = false;
                 RhinoApp.InvokeOnUiThread(new Action(() => { this.Message = _statusMsg; ExpireSolution(true); }));
@@ -314,7 +314,7 @@ namespace QwenAPI
                 string cleanJson = QwenApiService.CleanJsonString(json.Content);
                 return JsonConvert.DeserializeObject<List<RagIntent>>(cleanJson);
             } catch (Exception ex) {
-                _displayHistoryLog.Add($"[RAG Analysis Error]: {ex.Message}");
+                lock (_displayHistoryLog) _displayHistoryLog.Add($"[RAG Analysis Error]: {ex.Message}");
                 return new List<RagIntent>();
             }
         }

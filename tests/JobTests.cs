@@ -1,10 +1,14 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using DashScope;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
+using Rhino;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -121,6 +125,26 @@ public class JobTests
         var fix = Prompts()[2];
         Assert.Contains("SyntaxError: '(' was never closed", fix);
         Assert.Contains("--- SDK Item: Extrusion.Create(Curve planarCurve, double height, bool cap) ---", fix);
+    }
+
+    /// <summary>A canvas that reads each output item slowly, as a solution running beside the request would.</summary>
+    private class SlowReader : IGH_DataAccess
+    {
+        public bool GetData<T>(int index, ref T destination) => false;
+        public bool SetData(int index, object data) => true;
+        public bool SetDataList(int index, IEnumerable data) { foreach (var _ in data) Thread.Sleep(300); return true; }
+    }
+
+    [Fact]
+    public void AutoFixHistoryCanBeReadWhileTheRequestAddsToIt()
+    {
+        Reply(Circle, Extrusion);
+        var c = Run("AutoCode+RAG", "Prompt=draw a circle", "Key=" + Key, "Multi=true", "Run=true", "solve", "Prompt=extrude it", "Run=true");
+        c.ExpireSolution(true);
+        typeof(GH_Component).GetMethod("SolveInstance", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new SlowReader() });
+        Program.Apply(c, _models, "Run=false");
+        while (RhinoApp.RunUiWork(1000)) { }
+        Assert.StartsWith("✅ Success (Att 1)", c.Message);
     }
 
     [Fact]
