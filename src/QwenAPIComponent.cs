@@ -123,16 +123,18 @@ namespace QwenAPI
             _codeHistory.Clear();
             _latestCode = "";
             _accumulatedTotalTokens = 0;
-            _historyResult.Clear();
+            lock (_historyResult) _historyResult.Clear();
             _cleanCodeResult = "";
         }
 
         private void RebuildHistoryOutput() {
-            _historyResult.Clear();
-            foreach(var msg in _conversationHistory) {
-                string role = msg["role"]?.ToString().ToUpper() ?? "UNKNOWN";
-                string content = msg["content"]?.ToString() ?? "";
-                _historyResult.Add(new GH_String($"[{role}]: {content}"));
+            lock (_historyResult) {
+                _historyResult.Clear();
+                foreach(var msg in _conversationHistory) {
+                    string role = msg["role"]?.ToString().ToUpper() ?? "UNKNOWN";
+                    string content = msg["content"]?.ToString() ?? "";
+                    _historyResult.Add(new GH_String($"[{role}]: {content}"));
+                }
             }
         }
 
@@ -140,7 +142,7 @@ namespace QwenAPI
         {
             DA.SetData(0, _cleanCodeResult);
             DA.SetData(1, _rawJsonResult);
-            DA.SetDataList(2, _historyResult); 
+            lock (_historyResult) DA.SetDataList(2, _historyResult); 
         }
 
         private async Task ExecuteApiRequest(string currentPrompt, string apiKey, bool multiTurn, string model, double temp, double topP)
