@@ -59,8 +59,8 @@ namespace QwenAPI.Core
             }
             catch
             {
-                // Any failure, including an API error, yields 1024 zeros. These score 0 against
-                // every node instead of aborting retrieval.
+                // Any failure, including an API error, yields 1024 zeros, for which retrieval
+                // returns no node instead of aborting.
                 return new float[1024]; // 返回空向量防止崩溃
             }
         }

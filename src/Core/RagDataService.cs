@@ -44,9 +44,10 @@ namespace QwenAPI.Core
         {
             if (!File.Exists(_dbPath)) return new List<GraphNode>();
 
-            // A failed embedding gives a zero vector, so every score is 0. The stable sort then
-            // keeps stored order.
+            // A failed embedding gives a zero vector, which would score every node 0 and return
+            // the first stored ones, so it returns no node instead.
             float[] vector = await _apiService.GetEmbeddingAsync(queryText);
+            if (vector.All(v => v == 0)) return new List<GraphNode>();
 
             using (var db = new LiteDatabase($"Filename={_dbPath};ReadOnly=true"))
             {
