@@ -240,8 +240,9 @@ namespace QwenAPI
 
         /// <summary>
         /// Expects free-text steps followed by one JSON array. The JSON starts at the first '['
-        /// that opens an object, so a '[' inside the steps text stays in the steps. Any failure
-        /// gives an empty plan, which the caller reports as "Planning Failed".
+        /// that opens an object, so a '[' inside the steps text stays in the steps. A reply that is
+        /// not valid JSON gives an empty plan, which the caller reports as "Planning Failed"; an API
+        /// or network error goes to the caller, which reports its message.
         /// </summary>
         private async Task<PlanningResult> PlanRequirementsAsync(QwenApiService api, string userQuery)
         {
@@ -271,7 +272,7 @@ JSON 数组格式：[{ ""Name"": ""Rhino.Geometry.Circle"", ""Type"": ""Struct""
                 var items = JsonConvert.DeserializeObject<List<RagIntent>>(jsonPart) ?? new List<RagIntent>();
                 return new PlanningResult { Steps = steps, Items = items };
             }
-            catch { return new PlanningResult(); }
+            catch (JsonException) { return new PlanningResult(); }
         }
 
         /// <summary>
