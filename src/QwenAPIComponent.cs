@@ -61,8 +61,8 @@ namespace QwenAPI
 
             string prompt = ""; 
             string apiKey = ""; 
-            bool r = false; 
-            bool s = false; 
+            bool run = false; 
+            bool undo = false; 
             bool multiTurn = false;
             string model = "qwen-plus";
             
@@ -72,24 +72,24 @@ namespace QwenAPI
 
             if (!DA.GetData(0, ref prompt)) return; 
             if (!DA.GetData(1, ref apiKey)) return;
-            DA.GetData(2, ref r); 
-            DA.GetData(3, ref s); 
+            DA.GetData(2, ref run); 
+            DA.GetData(3, ref undo); 
             DA.GetData(4, ref multiTurn);
             DA.GetData(5, ref model);
             DA.GetData(6, ref temperature);
             DA.GetData(7, ref topP);
 
-            if (apiKey != _lastApiKey || (!multiTurn && _conversationHistory.Count > 0 && !r)) {
-                if (!r && !s) { if (apiKey != _lastApiKey) ClearHistory(); _lastApiKey = apiKey; }
+            if (apiKey != _lastApiKey || (!multiTurn && _conversationHistory.Count > 0 && !run)) {
+                if (!run && !undo) { if (apiKey != _lastApiKey) ClearHistory(); _lastApiKey = apiKey; }
             }
 
-            if (r) {
+            if (run) {
                 _isComputing = true;
                 _statusMsg = "⏳ Requesting...";
                 Task.Run(async () => {
                     await ExecuteApiRequest(prompt, apiKey, multiTurn, model, temperature, topP);
                 });
-            } else if (s) {
+            } else if (undo) {
                 PerformUndo();
                 _statusMsg = "↺ Undone";
             }

@@ -74,19 +74,19 @@ namespace QwenAPI
                 return;
             }
 
-            string prompt = ""; string apiKey = ""; bool r = false; bool s = false; bool multiTurn = false;
+            string prompt = ""; string apiKey = ""; bool run = false; bool undo = false; bool multiTurn = false;
             string model = "qwen-plus"; double temperature = 0.7; double topP = 0.9;
             int retryRound = 2;
 
             string dbPath = ""; 
 
             if (!DA.GetData(0, ref prompt)) return; if (!DA.GetData(1, ref apiKey)) return;
-            DA.GetData(2, ref r); DA.GetData(3, ref s); DA.GetData(4, ref multiTurn);
+            DA.GetData(2, ref run); DA.GetData(3, ref undo); DA.GetData(4, ref multiTurn);
             DA.GetData(5, ref model); DA.GetData(6, ref temperature); DA.GetData(7, ref topP);
             DA.GetData(8, ref retryRound);
             DA.GetData(9, ref dbPath);
 
-            if (s) {
+            if (undo) {
                 if (_codeHistory.Count > 0) {
                     if (_codeHistory.Count > 1) {
                         _codeHistory.RemoveAt(_codeHistory.Count - 1);
@@ -106,7 +106,7 @@ namespace QwenAPI
                 SetOutputs(DA); this.Message = _statusMsg; return;
             }
 
-            if (r) {
+            if (run) {
                 _isComputing = true;
                 _statusMsg = "⏳ Requesting...";
                 this.Message = _statusMsg;
