@@ -101,11 +101,11 @@ namespace QwenAPI
                             try
                             {
                                 var api = new QwenApiService(apiKey, modelName);
-                                string jsonPath = "";
+                                string dbPath = "";
 
                                 try
                                 {
-                                    jsonPath = DatabaseUtils.EnsureDatabase(dbPathInput, Properties.Resources.RhinoGeometryOnlyFullname);
+                                    dbPath = DatabaseUtils.EnsureDatabase(dbPathInput, Properties.Resources.RhinoGeometryOnlyFullname);
                                 }
                                 catch (Exception ex)
                                 {
@@ -115,7 +115,7 @@ namespace QwenAPI
                                     return;
                                 }
 
-                                var rag = new RagDataService(jsonPath, api);
+                                var rag = new RagDataService(dbPath, api);
                                 UpdateStatus("AI Planning...");
                                 var planResult = await PlanRequirementsAsync(api, question);
 

@@ -145,7 +145,7 @@ namespace QwenAPI
             lock (_displayHistoryLog) DA.SetDataList(2, _displayHistoryLog); 
         }
 
-        private async Task ExecuteApiRequestWithRetry(string currentRequestPrompt, string apiKey, bool multiTurn, string model, double temp, double topP, int t_round)
+        private async Task ExecuteApiRequestWithRetry(string currentRequestPrompt, string apiKey, bool multiTurn, string model, double temp, double topP, int maxRetries)
         {
             try {
                 if (!multiTurn || apiKey != _lastApiKey) {
@@ -206,7 +206,6 @@ namespace QwenAPI
 
                 finalPromptToSend = sb.ToString();
 
-                int maxRetries = t_round; 
                 int attempt = 0;
                 bool isSuccess = false;
                 string lastError = "";
@@ -309,9 +308,9 @@ namespace QwenAPI
                     4. 只输出 JSON，不要 Markdown 标记，不要其他解释。";
 
             try {
-                var json = await _apiService.ChatCompletionAsync(refineQueryPrompt, 0.1, 0.5, null);
-                _accumulatedTotalTokens += json.TotalTokens; 
-                string cleanJson = QwenApiService.CleanJsonString(json.Content);
+                var reply = await _apiService.ChatCompletionAsync(refineQueryPrompt, 0.1, 0.5, null);
+                _accumulatedTotalTokens += reply.TotalTokens; 
+                string cleanJson = QwenApiService.CleanJsonString(reply.Content);
                 return JsonConvert.DeserializeObject<List<RagIntent>>(cleanJson);
             } catch (Exception ex) {
                 lock (_displayHistoryLog) _displayHistoryLog.Add($"[RAG Analysis Error]: {ex.Message}");
