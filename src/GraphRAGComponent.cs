@@ -140,8 +140,7 @@ namespace QwenAPI
                                 foreach (var item in planResult.Items)
                                 {
                                     itemIndex++;
-                                    string displayItemName = $"{item.Name}";
-                                    UpdateStatus($"Retrieving...\n[{itemIndex}/{planResult.Items.Count}]\n{displayItemName}");
+                                    UpdateStatus($"Retrieving...\n[{itemIndex}/{planResult.Items.Count}]\n{item.Name}");
                                     // The short delay gives the UI thread time to draw each
                                     // progress message before the next lookup starts.
                                     await Task.Delay(50);

@@ -214,13 +214,12 @@ namespace QwenAPI
                 while (attempt <= maxRetries && !isSuccess) 
                 {
                     ApiResult result = await _apiService.ChatCompletionAsync(finalPromptToSend, temp, topP, null);
-                    string rawText = result.Content;
 
                     _rawJsonResult = result.Content;
                     _currentTurnTokens = result.TotalTokens;
                     _accumulatedTotalTokens += result.TotalTokens;
 
-                    currentCodeToTest = ExtractCode(rawText);
+                    currentCodeToTest = ExtractCode(result.Content);
                     if (attempt == 0) lock (_displayHistoryLog) _displayHistoryLog.Add($"[ASSISTANT]: (Generated Code Length: {currentCodeToTest.Length})");
 
                     var execResult = RunPythonAndCaptureErrors(currentCodeToTest);
